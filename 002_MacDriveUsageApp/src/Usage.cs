@@ -33,7 +33,7 @@ namespace MacDrive.UsageApp
             // WebException, yields null, so the caller never sees an exception.
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.keen.io/3.0/projects/" + _projectID + "/events/" + collectionName);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Properties.Settings.Default.EventServiceBaseAddress + _projectID + "/events/" + collectionName);
                 request.ContentType = "application/json";
                 request.Method = "POST";
 

@@ -25,5 +25,14 @@ namespace MacDrive.UsageApp.Properties {
                 this["AnonymousID"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.keen.io/3.0/projects/")]
+        public string EventServiceBaseAddress {
+            get {
+                return ((string)(this["EventServiceBaseAddress"]));
+            }
+        }
     }
 }
