@@ -40,7 +40,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 		static extern int GetLogicalDriveStrings(int bufferLength, [Out] char[] buffer);
 
 		[DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
-		static extern bool GetVolumeNameForVolumeMountPoint(String volumeName, StringBuilder uniqueVolumeName,
+		internal static extern bool GetVolumeNameForVolumeMountPoint(String volumeName, StringBuilder uniqueVolumeName,
 			int uniqueNameBufferCapacity);
 
 		private DriveManager()

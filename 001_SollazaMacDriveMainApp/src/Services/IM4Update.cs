@@ -3,6 +3,16 @@ using System.Runtime.InteropServices;
 namespace Sollaza.MacDrive.MainApp.Services
 {
 	/// <summary>
+	/// The update component. ComImport with a Guid makes this a coclass, so "new" creates the COM
+	/// object of this CLSID, which implements IM4ProductUpdateWatcher.
+	/// </summary>
+	[ComImport()]
+	[Guid("E9F72856-6154-4EB5-925F-A36A9DB2580D")]
+	internal class M4ProductUpdateWatcher
+	{
+	}
+
+	/// <summary>
 	/// IUnknown-based COM interface. The vtable follows member order, so members must not be
 	/// reordered or inserted.
 	/// </summary>
@@ -34,7 +44,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 	[Guid("A25E8324-5CFF-4C4B-B5FE-6EF496D00391")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	internal
+	public
 	interface IM4ProductUpdateWatcherCallback
 	{
 		void OnProductUpdateFound(IM4ProductUpdate productUpdate);

@@ -40,6 +40,18 @@ namespace Sollaza.MacDrive.MainApp.Services
 			get { return _name; }
 		}
 
+		/// <summary>
+		/// Drops the cached partition, storage, marker check and file system flags, so each is read
+		/// again on its next access.
+		/// </summary>
+		protected void ClearCachedProperties()
+		{
+			_partition = null;
+			_storage = null;
+			_isMacDriveVolume = null;
+			_fsFeatures = null;
+		}
+
 		public override bool Equals(object obj)
 		{
 			if (obj == null || GetType() != obj.GetType())

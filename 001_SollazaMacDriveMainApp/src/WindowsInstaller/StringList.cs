@@ -16,7 +16,6 @@ namespace WindowsInstaller
 		/// returning the value as a string.
 		/// </summary>
 		[DispId(18)]
-		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
 		[IndexerName("ProductInfo")]
 		[return : MarshalAs(UnmanagedType.BStr)]
 		string this[[In, MarshalAs(UnmanagedType.BStr)] string Product, [In, MarshalAs(UnmanagedType.BStr)] string Attribute] { [DispId(18)] [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [return : MarshalAs(UnmanagedType.BStr)] get;  }
@@ -44,7 +43,6 @@ namespace WindowsInstaller
 		int Count { [DispId(1)] [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
 
 		[DispId(0)]
-		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
 		[return : MarshalAs(UnmanagedType.BStr)]
 		string this[int Index] { [DispId(0)] [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [return : MarshalAs(UnmanagedType.BStr)] get;  }
 	}
