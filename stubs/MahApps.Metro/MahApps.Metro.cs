@@ -116,11 +116,8 @@ namespace MahApps.Metro.Controls.Dialogs
     /// </summary>
     class DialogWindow : Window
     {
-        readonly Window _owner;
-
         public DialogWindow(Window owner, string title, string message)
         {
-            _owner = owner;
             Owner = owner;
             Title = title;
             SizeToContent = SizeToContent.WidthAndHeight;
@@ -136,11 +133,11 @@ namespace MahApps.Metro.Controls.Dialogs
             panel.Children.Add(Buttons);
             Content = panel;
 
-            _owner.IsEnabled = false;
+            owner.IsEnabled = false;
             Closed += (sender, e) =>
             {
-                _owner.IsEnabled = true;
-                _owner.Activate();
+                owner.IsEnabled = true;
+                owner.Activate();
             };
         }
 
