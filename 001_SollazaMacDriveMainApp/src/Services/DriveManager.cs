@@ -61,7 +61,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 		private void _deviceChangeNotifier_DevicePathChange(object sender, DevicePathEventArgs e)
 		{
 			// Root paths are compared case-insensitively, so "c:\" matches "C:\".
-			Drive driveChanged = _drives.FirstOrDefault(d => d.RootPath.Equals(e.DevicePath, StringComparison.InvariantCultureIgnoreCase));
+			Drive driveChanged = _drives.FirstOrDefault(d => string.Equals(d.RootPath, e.DevicePath, StringComparison.InvariantCultureIgnoreCase));
 			if (driveChanged != null)
 			{
 				driveChanged.UpdateCachedProperties();

@@ -1,5 +1,6 @@
 using Microsoft.Win32.SafeHandles;
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Sollaza.MacDrive.MainApp.Services
@@ -387,6 +388,11 @@ namespace Sollaza.MacDrive.MainApp.Services
             if (!ReadFile(_handle, buffer, size, out countOfBytesRead, IntPtr.Zero))
             {
                 Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+            }
+            // Fewer bytes than the struct holds means the file ended first.
+            if (countOfBytesRead < size)
+            {
+                throw new EndOfStreamException();
             }
 
             // Pinned so the array cannot move while PtrToStructure copies from its address.

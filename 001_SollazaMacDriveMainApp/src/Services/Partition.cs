@@ -31,7 +31,7 @@ namespace Sollaza.MacDrive.MainApp.Services
             public Int64 StartingOffset;
             public Int64 PartitionLength;
             public UInt32 PartitionNumber;
-            [MarshalAs(UnmanagedType.Bool)]
+            [MarshalAs(UnmanagedType.U1)]
             public bool RewritePartition;
         }
 
@@ -55,7 +55,9 @@ namespace Sollaza.MacDrive.MainApp.Services
         protected internal struct PARTITION_INFORMATION_MBR {
             public PARTITION_INFORMATION_EX Header;
             public byte PartitionType;
+            [MarshalAs(UnmanagedType.U1)]
             public bool BootIndicator;
+            [MarshalAs(UnmanagedType.U1)]
             public bool RecognizedPartition;
             public UInt32 HiddenSectors;
         }

@@ -64,7 +64,8 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 		public override int GetHashCode()
 		{
-			return _name.GetHashCode();
+			// Case-insensitive like Equals, so equal volumes share a hash code.
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(_name);
 		}
 
 		public override string ToString()
@@ -110,7 +111,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 			{
 				var driveInfo = GetDriveInfo();
 				// -1 stands for "unknown" when the volume has no mount path or is not ready.
-				// TotalSize follows the same rule.
+				// TotalFreeSpace and TotalSize follow the same rule.
 				return (driveInfo != null && driveInfo.IsReady ? driveInfo.AvailableFreeSpace : -1);
 			}
 		}
@@ -126,7 +127,12 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 		public DriveType DriveType
 		{
-			get { return GetDriveInfo().DriveType; }
+			get
+			{
+				// A volume with no mount path has no root directory.
+				var driveInfo = GetDriveInfo();
+				return (driveInfo != null ? driveInfo.DriveType : DriveType.NoRootDirectory);
+			}
 		}
 
 		public bool IsReady
@@ -140,7 +146,11 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 		public long TotalFreeSpace
 		{
-			get { return GetDriveInfo().TotalFreeSpace; }
+			get
+			{
+				var driveInfo = GetDriveInfo();
+				return (driveInfo != null && driveInfo.IsReady ? driveInfo.TotalFreeSpace : -1);
+			}
 		}
 
 		public long TotalSize
@@ -174,9 +184,8 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 		internal Partition Partition
 		{
-			// Built once on first access. A null result is built again on the next access, because
-			// EnsureInitialized treats null as not yet set.
-			get { return LazyInitializer.EnsureInitialized(ref _partition, () => GetPartition()); }
+			// Built once on first access. A null result is built again on the next access.
+			get { return _partition ?? (_partition = GetPartition()); }
 		}
 
 		Partition GetPartition()
@@ -187,7 +196,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 
         internal Storage Storage
         {
-            get { return LazyInitializer.EnsureInitialized(ref _storage, () => GetStorage()); }
+            get { return _storage ?? (_storage = GetStorage()); }
         }
 
         Storage GetStorage()

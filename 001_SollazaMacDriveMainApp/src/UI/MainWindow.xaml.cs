@@ -429,8 +429,7 @@ namespace Sollaza.MacDrive.MainApp.UI
         {
             try
             {
-                // Any exception, such as a null RootPath in the lookup, ends processing of the
-                // remaining arguments without a message.
+                // Any exception ends processing of the remaining arguments without a message.
                 foreach (var arg in commandLineArgs)
                 {
                     if (arg.StartsWith("/volume:", StringComparison.InvariantCultureIgnoreCase))
@@ -441,7 +440,7 @@ namespace Sollaza.MacDrive.MainApp.UI
                         _volumeManager.RefreshVolumes();
 
                         var volumePath = arg.Substring("/volume:".Length);
-                        var volume = _volumeManager.MacDriveVolumes.FirstOrDefault(v => v.RootPath.Equals(volumePath, StringComparison.InvariantCultureIgnoreCase));
+                        var volume = _volumeManager.MacDriveVolumes.FirstOrDefault(v => string.Equals(v.RootPath, volumePath, StringComparison.InvariantCultureIgnoreCase));
 
                         if (volume != null)
                             ViewModel.SelectVolume(volume);

@@ -61,8 +61,8 @@ namespace Sollaza.MacDrive.MainApp.UI {
 		const int _firstCustomButtonID = 100;
 
 		/// <summary>
-		/// Filled by GetConfig and read in the CREATED callback. The set is never cleared, so IDs
-		/// from earlier Show calls on the same instance are kept.
+		/// Filled by GetConfig and read in the CREATED callback. GetConfig clears it first, so it
+		/// holds only the IDs of the current Show call.
 		/// </summary>
 		HashSet<int> _buttonIDsRequiringElevation = new HashSet<int> ();
 
@@ -118,6 +118,7 @@ namespace Sollaza.MacDrive.MainApp.UI {
 			try {
 
 				var nextButtonId = _firstCustomButtonID;
+				_buttonIDsRequiringElevation.Clear ();
 
 				config.cbSize = (uint)Marshal.SizeOf (typeof (TASKDIALOGCONFIG));
 				config.pszMainInstruction = MainInstruction;

@@ -241,8 +241,10 @@ namespace Sollaza.MacDrive.MainApp.ViewModels {
 		/// </summary>
 		public string StorageSummary {
 			get {
-				// Assumes Storage and Device are not null, unlike ImagePath, which checks both.
-				var device = _volume.Storage.Device;
+				// Null when the storage details or the device are missing, as in ImagePath.
+				var device = _volume.Storage != null ? _volume.Storage.Device : null;
+				if (device == null)
+					return null;
 				if (device.BusType == Services.StorageDescriptor.StorageBusType.Usb || device.BusType == Services.StorageDescriptor.StorageBusType.Firewire)
 					return device.Product;
 				return null;
