@@ -40,10 +40,16 @@ namespace MacDrive.UsageApp.PropertyProviders
         {
             try
             {
-                var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-                foreach (ManagementObject os in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+                using (var results = searcher.Get())
                 {
-                    return os["Caption"].ToString();
+                    foreach (ManagementObject os in results)
+                    {
+                        using (os)
+                        {
+                            return os["Caption"].ToString();
+                        }
+                    }
                 }
                 return null;
             }
