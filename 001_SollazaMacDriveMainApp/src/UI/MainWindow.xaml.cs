@@ -23,7 +23,7 @@ namespace Sollaza.MacDrive.MainApp.UI
 {
     public partial class MainWindow
     {
-        private DriveManager _volumeManager;
+        private DriveManager _driveManager;
         private ToggleButton _lastContextMenuToggleButton;
         private bool _isShowingUpdate;
 
@@ -40,11 +40,11 @@ namespace Sollaza.MacDrive.MainApp.UI
 
             EventCallbacks.Start();
             LicenseCallbacks.Start();
-            _volumeManager = DriveManager.Start();
+            _driveManager = DriveManager.Start();
 
-            // ProcessCommandLine uses ViewModel and _volumeManager, so both are set before
+            // ProcessCommandLine uses ViewModel and _driveManager, so both are set before
             // subscribing; a command line forwarded from a second instance then finds them ready.
-            DataContext = new MainWindowViewModel(_volumeManager);
+            DataContext = new MainWindowViewModel(_driveManager);
             SingletonManager.CommandLineChanged += SingletonManager_CommandLineChanged;
         }
 
@@ -398,9 +398,9 @@ namespace Sollaza.MacDrive.MainApp.UI
         /// </summary>
         private void MainWindow_Closed(object sender, EventArgs e)
         {
-            Sollaza.MacDrive.MainApp.Services.Disposer.Dispose(DataContext);
+            Disposer.Dispose(DataContext);
             DataContext = null;
-            Sollaza.MacDrive.MainApp.Services.Disposer.Dispose(ref _volumeManager);
+            Disposer.Dispose(ref _driveManager);
             LicenseCallbacks.Dispose();
             EventCallbacks.Dispose();
         }
@@ -437,10 +437,10 @@ namespace Sollaza.MacDrive.MainApp.UI
                         // Refreshed for each /volume: argument, so a volume mounted just before
                         // the request is still found. For example, "/volume:E:\" selects the
                         // volume whose root path equals "E:\" in any case.
-                        _volumeManager.RefreshVolumes();
+                        _driveManager.RefreshVolumes();
 
                         var volumePath = arg.Substring("/volume:".Length);
-                        var volume = _volumeManager.MacDriveVolumes.FirstOrDefault(v => string.Equals(v.RootPath, volumePath, StringComparison.InvariantCultureIgnoreCase));
+                        var volume = _driveManager.MacDriveVolumes.FirstOrDefault(v => string.Equals(v.RootPath, volumePath, StringComparison.InvariantCultureIgnoreCase));
 
                         if (volume != null)
                             ViewModel.SelectVolume(volume);

@@ -230,7 +230,7 @@ namespace Sollaza.MacDrive.MainApp.UI {
 
 				} else {
 					// get standard button type for this action
-					var button = standardButtonArray.FirstOrDefault (b => (int)b.ButtonType == (int)buttonID);
+					var button = standardButtonArray.FirstOrDefault (b => (int)b.ButtonType == buttonID);
 					// No matching button is found when the dialog closes through cancellation
 					// without a listed Cancel button, so no Action runs.
 					if (button != null && button.Action != null)
@@ -441,12 +441,12 @@ namespace Sollaza.MacDrive.MainApp.UI {
 			SET_PROGRESS_BAR_POS = (int)WM.USER + 106, // wParam = (INT) new position
 			SET_PROGRESS_BAR_MARQUEE = (int)WM.USER + 107,// wParam = (BOOL) Marquee=On/Off; lParam = SpeedInMilliseconds
 			SET_ELEMENT_TEXT = (int)WM.USER + 108, // wParam = (TDE_*) element, lParam = text to switch to
-			CLICK_RADIO_BUTTON = (int)WM.USER + 110, // wParam = ButtonAPI ID
-			ENABLE_BUTTON = (int)WM.USER + 111, // wParam = (bool)enable, lParam = ButtonAPI ID of which button to enable
-			ENABLE_RADIO_BUTTON = (int)WM.USER + 112, // wParam = (bool)enable, lParam = ButtonAPI ID of which button to enable
+			CLICK_RADIO_BUTTON = (int)WM.USER + 110, // wParam = Radio Button ID
+			ENABLE_BUTTON = (int)WM.USER + 111, // wParam = (bool)enable, lParam = Button ID of which button to enable
+			ENABLE_RADIO_BUTTON = (int)WM.USER + 112, // wParam = (bool)enable, lParam = Radio Button ID of which button to enable
 			CLICK_VERIFICATION = (int)WM.USER + 113, // wParam = (bool)fCheck, lParam = (bool)fFocus
 			UPDATE_ELEMENT_TEXT = (int)WM.USER + 114, // wParam = (TDE_*) element, lParam = text to switch to
-			SET_BUTTON_ELEVATION_REQUIRED_STATE = (int)WM.USER + 115, // wParam = ButtonAPI ID of which button to recipient, lParam = (bool)fElevationRequired
+			SET_BUTTON_ELEVATION_REQUIRED_STATE = (int)WM.USER + 115, // wParam = Button ID of which button to update, lParam = (bool)fElevationRequired
 			UPDATE_ICON = (int)WM.USER + 116, // wParam = (TDIE_ICON_MAIN/TDIE_ICON_FOOTER) which icon to switch, lParam = new icon (as HICON)
 		}
 

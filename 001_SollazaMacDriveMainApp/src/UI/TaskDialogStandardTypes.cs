@@ -1,6 +1,3 @@
-using System.Windows;
-using System.Windows.Forms;
-
 namespace Sollaza.MacDrive.MainApp.UI
 {
     /// <summary>
