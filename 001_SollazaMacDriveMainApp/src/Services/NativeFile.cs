@@ -259,8 +259,8 @@ namespace Sollaza.MacDrive.MainApp.Services
 
         /// <summary>
         /// Opens for read and write while sharing read, write and delete, so other openers of the
-        /// device are not locked out. 0x40000000 is EFileAttributes.Overlapped. A handle opened
-        /// that way needs a non-zero lpOverlapped on each DeviceIoControl call.
+        /// device are not locked out. A handle opened with EFileAttributes.Overlapped needs a
+        /// non-zero lpOverlapped on each DeviceIoControl call.
         /// </summary>
         internal static NativeFile TryOpenDriver(string lpDriverFileName, bool overlapped = false)
         {
@@ -269,7 +269,7 @@ namespace Sollaza.MacDrive.MainApp.Services
                 EFileAccess.GenericRead | EFileAccess.GenericWrite, 
                 EFileShare.Read | EFileShare.Write | EFileShare.Delete, 
                 ECreationDisposition.OpenExisting, 
-                (EFileAttributes) (overlapped ? 0x40000000 : (uint)EFileAttributes.Normal));
+                overlapped ? EFileAttributes.Overlapped : EFileAttributes.Normal);
         }
 
         #endregion

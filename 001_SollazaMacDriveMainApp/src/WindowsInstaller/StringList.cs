@@ -6,7 +6,7 @@ namespace WindowsInstaller
 {
 	// All definitions are taken from the corresponding files in the Windows Installer SDK.
 	[ComImport()]
-	[InterfaceType((short)2)]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	[TypeIdentifier()]
 	[Guid("000C1090-0000-0000-C000-000000000046")]
 	public interface Installer
@@ -30,7 +30,7 @@ namespace WindowsInstaller
 	}
 
 	[ComImport()]
-	[InterfaceType((short)2)]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	[Guid("000C1095-0000-0000-C000-000000000046")]
 	[TypeIdentifier()]
 	public interface StringList : IEnumerable
