@@ -77,9 +77,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 		public static DriveManager Start()
 		{
-			DriveManager manager = new DriveManager();
-
-			return manager;
+			return new DriveManager();
 		}
 
 		~DriveManager()
@@ -143,7 +141,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 
 		internal static IEnumerable<Drive> GetDrives()
 		{
-			// I believe that the number of drives won't exceed 2048 bytes and the number of drives won't exceed this size.
+			// I believe that the drive strings won't exceed this size.
 			const int bufferSize = 2048;
 			var driveStringsBuffer = new char[bufferSize];
 

@@ -221,7 +221,7 @@ namespace Sollaza.MacDrive.MainApp.Services
             if (path == null)
                 return false;
 
-            var filePath = Path.Combine(path, "{4DD19184-ACE2-11CF-BBF2-444553540000}");
+            var filePath = Path.Combine(path, StreamNames.HFS_INFORMATION_STREAM_FILENAME);
             // Only opens an existing file. The volume counts as carrying the marker exactly when
             // the open succeeds, and the handle is closed right away.
             using (var streamFile = NativeFile.TryCreate(filePath, NativeFile.EFileAccess.GenericRead, NativeFile.EFileShare.Read, NativeFile.ECreationDisposition.OpenExisting, NativeFile.EFileAttributes.Normal))
@@ -237,7 +237,7 @@ namespace Sollaza.MacDrive.MainApp.Services
 		internal MacDriveInformationStream GetVolumeInformation()
 		{
 			var path = PathNames.FirstOrDefault();
-            string filePath = Path.Combine(path, "{4DD19184-ACE2-11CF-BBF2-444553540000}");
+            string filePath = Path.Combine(path, StreamNames.HFS_INFORMATION_STREAM_FILENAME);
 			// Unlike the marker check, this opens with OpenAlways. When the open fails, the caller
 			// gets a default-valued struct rather than an error.
 			using (var streamFile = NativeFile.TryCreate(filePath, NativeFile.EFileAccess.GenericRead, NativeFile.EFileShare.Read, NativeFile.ECreationDisposition.OpenAlways, NativeFile.EFileAttributes.Normal))
@@ -286,7 +286,7 @@ namespace Sollaza.MacDrive.MainApp.Services
             string lpszVolumeName,
             [Out]
             StringBuilder lpszVolumePathNames,
-			uint cchBuferLength,
+			uint cchBufferLength,
 			out uint lpcchReturnLength);
 
 		[DllImport("kernel32.dll")]
@@ -549,7 +549,7 @@ namespace Sollaza.MacDrive.MainApp.Services
             return succeeded;
         }
 
-        uint? GetRemovableDeviceInstances(uint deviceInstance)
+        uint? GetRemovableDeviceInstance(uint deviceInstance)
         {
             CR cr;
             do
@@ -615,8 +615,7 @@ namespace Sollaza.MacDrive.MainApp.Services
                     return false;
                 }
 
-                var isFloppy = builder.ToString().Contains(@"\Floppy");
-                return isFloppy;
+                return builder.ToString().Contains(@"\Floppy");
             }
         }
 
@@ -636,7 +635,7 @@ namespace Sollaza.MacDrive.MainApp.Services
                 {
                     // This control code fills a STORAGE_DEVICE_NUMBER. Its DeviceNumber identifies
                     // the physical disk holding this volume.
-                    volume.DeviceIoControl(0x002D1080, null, outBuffer);
+                    volume.DeviceIoControl((uint)IOCTL_STORAGE.GET_DEVICE_NUMBER, null, outBuffer);
                     var deviceNumber = (STORAGE_DEVICE_NUMBER)Marshal.PtrToStructure(outBuffer.Handle, typeof(STORAGE_DEVICE_NUMBER));
                     // -1 is the caller's "no number" sentinel, which is why an int is returned.
                     return (int)deviceNumber.DeviceNumber; // Intentional: use int not uint.
@@ -727,7 +726,7 @@ namespace Sollaza.MacDrive.MainApp.Services
                         // The first int of the detail buffer must hold the size of the structure's
                         // fixed part, not the buffer length. That size depends on pointer width: 8
                         // on 64-bit, 6 on 32-bit.
-                        Marshal.WriteInt32(requiredSizeBuffer.Handle, x64 ? /* 8 by 1 */ 8 : /* 6 by 1 */ 6);
+                        Marshal.WriteInt32(requiredSizeBuffer.Handle, x64 ? 8 : 6);
 
                         var devinfo = new SP_DEVINFO_DATA();
                         devinfo.cbSize = Marshal.SizeOf(devinfo);
@@ -741,14 +740,14 @@ namespace Sollaza.MacDrive.MainApp.Services
                             {
                                 using (var outBuffer = HGlobal.Alloc(Marshal.SizeOf(typeof(STORAGE_DEVICE_NUMBER))))
                                 {
-                                    handle.DeviceIoControl(0x002D1080, null, outBuffer);
+                                    handle.DeviceIoControl((uint)IOCTL_STORAGE.GET_DEVICE_NUMBER, null, outBuffer);
                                     var devnum = (STORAGE_DEVICE_NUMBER)Marshal.PtrToStructure(outBuffer.Handle, typeof(STORAGE_DEVICE_NUMBER));
 
                                     // Only interfaces on the same physical disk as this volume are
                                     // walked up to a removable ancestor.
                                     if (devnum.DeviceNumber == deviceNumber)
                                     {
-                                        var removableDeviceInstance = GetRemovableDeviceInstances(devinfo.devInst);
+                                        var removableDeviceInstance = GetRemovableDeviceInstance(devinfo.devInst);
 
                                         if (removableDeviceInstance != null)
                                         {

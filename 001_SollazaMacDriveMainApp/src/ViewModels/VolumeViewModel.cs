@@ -154,7 +154,7 @@ namespace Sollaza.MacDrive.MainApp.ViewModels {
 				// Always true, since friendlyName starts as null, so the shell lookup is always
 				// tried first.
 				if (string.IsNullOrEmpty (friendlyName)) {
-					// Look romping through the Windows API to get hold of a friendly name
+					// Look through the Windows API to get hold of a friendly name
 					var pathName = _volume.PathNames.FirstOrDefault ();
 					if (pathName != null) {
 						var fileInfo = new SHFILEINFO ();
@@ -214,8 +214,7 @@ namespace Sollaza.MacDrive.MainApp.ViewModels {
 				var folders = string.Format (
 					info.FoldersOnDisk == 1 ? Properties.Resources.FolderSummarySingular : Properties.Resources.FolderSummaryPlural,
 					info.FoldersOnDisk);
-				var result = string.Format (Properties.Resources.FileAndFolderSummary, files, folders);
-				return result;
+				return string.Format (Properties.Resources.FileAndFolderSummary, files, folders);
 			}
 		}
 
